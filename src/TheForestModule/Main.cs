@@ -1,0 +1,58 @@
+using ModuleShared;
+using steamcmdplugin;
+using System.Collections.Generic;
+
+namespace TheForestModule
+{
+	[AMPDependency("steamcmdplugin")]
+	public class ModuleMain : AppModule
+	{
+		internal ILogger log;
+		internal IRunningTasksManager taskmgr;
+		internal ForestServerConfig settings;
+		internal IConfigSerializer config;
+		internal SupportedOS os;
+		internal Steamcmdhelper steamcmd;
+		internal ForestServerApp app;
+		internal IFeatureManager features;
+
+		public ModuleMain(ILogger log, IConfigSerializer config, SupportedOS currentPlatform,
+			IRunningTasksManager taskManager, IFeatureManager features)
+		{
+			this.log = log;
+			this.taskmgr = taskManager;
+			this.config = config;
+			this.os = currentPlatform;
+			this.features = features;
+
+			settings = config.Load<ForestServerConfig>("", true);
+		}
+
+		public override void Init(out IApplicationWrapper Application, out WebMethodsBase APIMethods)
+		{
+			app = new ForestServerApp(this);
+			Application = app;
+			APIMethods = null;
+		}
+
+		public override void PostInit()
+		{
+			steamcmd = features.RequestFeature<Steamcmdhelper>();
+
+			steamcmd.CurrentApp = steamcmd.GetAppInfo(556450);
+			steamcmd.WorkingDirectory = settings.Config.SteamCMDPath;
+
+			steamcmd.SteamCMDConsoleOutput += (s, e) => app.InjectOuput("SteamCMD", e.Data);
+
+			app.PostInit();
+		}
+
+		public override IEnumerable<SettingStore> SettingStores
+		{
+			get
+			{
+				return Utilities.EnumerableFrom(new[] { settings });
+			}
+		}
+	}
+}
