@@ -3,7 +3,9 @@ using steamcmdplugin;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 
 namespace TheForestModule
@@ -329,11 +331,19 @@ namespace TheForestModule
 
 		private void InstallOxide()
 		{
+			if (!module.settings.Config.InstallOxide)
+				return;
+
+			using (var client = new HttpClient())
+			using (var oxide = client.GetStreamAsync(module.settings.Config.OxideURL).Result)
+			{
+				ZipFile.ExtractToDirectory(oxide, WorkingDir, true);
+			}
 		}
 
 		public void WriteLine(string message)
 		{
-			ProcessOutput("AMP: This application does not have a writable console.");
+			InjectOuput("AMP", "This application does not have a writable console.");
 		}
 	}
 }

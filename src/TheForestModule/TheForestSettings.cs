@@ -33,6 +33,8 @@ namespace TheForestModule
 
 			public string SteamCMDPath = @"./TheForest/";
 
+			public string OxideURL = @"https://umod.org/games/the-forest/download";
+
 			[StringSelectionSource(typeof(SelectionSources), nameof(SelectionSources.IPSelectionSource))]
 			[ProvisionSetting("Server IP Binding", "IPAddress", "0.0.0.0", null)]
 			[WebSettingAttribute("Server IP Binding", "", false, "serverip", "IPAddress")]

@@ -1,7 +1,10 @@
 using ModuleShared;
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -126,6 +129,38 @@ namespace TheForestModule.Tests
 			Assert.Equal(ApplicationState.Stopped, this.app.State);
 			Assert.True(File.Exists(Path.Combine(this.baseDir, "556450", "TheForestDedicatedServer")));
 			Assert.Contains("Success! App '556450' fully installed.", Entries("SteamCMD"));
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void UpdateUnpacksOxideOverTheServerOnlyWhenAsked(bool installOxide)
+		{
+			var zip = new MemoryStream();
+			using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+			using (var entry = new StreamWriter(archive.CreateEntry("TheForestDedicatedServer").Open()))
+				entry.Write("Oxide");
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			string address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+			probe.Stop();
+			using var listener = new HttpListener { Prefixes = { address } };
+			listener.Start();
+			listener.GetContextAsync().ContinueWith((t) => t.Result.Response.Close(zip.ToArray(), false));
+			this.Settings.Config.InstallOxide = installOxide;
+			this.Settings.Config.OxideURL = address + "oxide.zip";
+
+			this.app.Update();
+
+			Assert.Equal(installOxide, File.ReadAllText(Path.Combine(this.baseDir, "556450", "TheForestDedicatedServer")) == "Oxide");
+		}
+
+		[Fact]
+		public void WriteLineTellsTheConsoleIsNotWritable()
+		{
+			this.app.WriteLine("say hello");
+
+			Assert.Equal(new[] { "This application does not have a writable console." }, Entries("AMP"));
 		}
 
 		[Fact]
