@@ -253,13 +253,13 @@ namespace TheForestModule
 			if (proc == null)
 				return;
 
-			bool isStopping = State != ApplicationState.Stopping && State != ApplicationState.Restarting;
+			bool stoppedUnexpectedly = State != ApplicationState.Stopping && State != ApplicationState.Restarting;
 
 			bool restart = State == ApplicationState.Restarting;
 
 			State = ApplicationState.Stopped;
 
-			if (isStopping)
+			if (stoppedUnexpectedly)
 			{
 				module.log.Warning($"The application stopped unexpectedly. Exit code {proc.ExitCode}");
 				UnexpectedStop.InvokeSafe(this, new ServerStoppedEventArgs(DateTime.UtcNow));
