@@ -56,7 +56,7 @@ namespace TheForestModule
 
 		public event EventHandler<UserEventArgs> UserLeaves;
 
-		private readonly Dictionary<SupportedOS, string> SRCDSAppPath = new Dictionary<SupportedOS, string>(){
+		private readonly Dictionary<SupportedOS, string> ServerAppPath = new Dictionary<SupportedOS, string>(){
 			{SupportedOS.Windows, "TheForestDedicatedServer.exe"},
 			{SupportedOS.Linux, "TheForestDedicatedServer"},
 		};
@@ -114,7 +114,7 @@ namespace TheForestModule
 		{
 			get
 			{
-				return System.IO.Path.Combine(WorkingDir, SRCDSAppPath[module.os]);
+				return System.IO.Path.Combine(WorkingDir, ServerAppPath[module.os]);
 			}
 		}
 
