@@ -159,8 +159,6 @@ namespace TheForestModule
 				Win32CAUnityCompatibility = true,
 			};
 
-			string appId = CurrentApp.ID.ToString();
-
 			var args = new List<string>
 			{
 				"-showlogs",
